@@ -4,9 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
-using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Newtonsoft.Json;
-using Microsoft.Azure.Services.AppAuthentication;
 
 namespace Briretro.IL
 {

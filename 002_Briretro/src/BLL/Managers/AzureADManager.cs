@@ -6,7 +6,6 @@ using Briretro.BLL.Extensions;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.IL;
-using Briretro.IL.Helpers;
 using IL = Briretro.IL;
 
 namespace Briretro.BLL.Managers

@@ -1,4 +1,3 @@
-using Microsoft.WindowsAzure.Storage.Blob;
 using StackExchange.Redis;
 using System;
 using System.Collections.Generic;
@@ -229,7 +228,7 @@ namespace Briretro.BLL.Managers
                     _logger.Error("Error removing all with pattern: " + pattern, ex);
                 }
             }
-            AzureCache.SetAdd(KEYDATABASEOWNER, _appUrl);
+            AzureCache.Set(KEYDATABASEOWNER, _appUrl);
             // fire event to say cache cleared
             _webHooksInvoker.Value.InvokeAsync(new CacheClearedEvent(pattern));
 

@@ -221,7 +221,7 @@ namespace Briretro.BLL.Managers
             }
             catch (Exception e)
             {
-                _logger.Error($"Nested group lookup: {e.Message}", e.StackTrace, nameof(OnPremAdManager));
+                _logger.Error($"Nested group lookup: {e.Message}", e.StackTrace, nameof(SamlADManager));
                 return false;
             }
         }

@@ -1,0 +1,6 @@
+namespace Briretro.BLL.Context
+{
+    public interface IContextData
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.SharePoint.Client;
+
+namespace Briretro.BLL.Factories
+{
+    public interface ISharepointContextFactory
+    {
+        ClientContext GetClientContext();
+    }
+}

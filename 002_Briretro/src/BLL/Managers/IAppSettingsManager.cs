@@ -1,0 +1,8 @@
+namespace Briretro.BLL.Managers
+{
+    public interface IAppSettingsManager
+    {
+        string GetAppSetting(string key);
+        string AppUrl { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Briretro.BLL.WebHooks
+{
+    public interface IWebHooksInvoker
+    {
+        Task InvokeAsync(object webHookEvent);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Briretro.IL
+{
+    public class TenantDetails
+    {
+        public string objectId { get; set; }
+        public string displayName { get; set; }
+    }
+}
