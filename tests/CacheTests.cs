@@ -48,7 +48,7 @@ namespace Tests
             Assert.NotNull(_cache.Get("other:1"));
             Assert.IsType<DateTime>(_cache.Get("MeldeviaTranslationsCache").Value);
             var database = AzureCacheManager.Connection.GetDatabase(AzureCacheManager.DatabaseId);
-            Assert.Equal("http://127.0.0.1/app", database.Get<string>("DatabaseIdOwner"));
+            Assert.Equal(Services.Values["AppUrl"], database.Get<string>("DatabaseIdOwner"));
             Assert.True(Services.WebHookCalls.TryTake(out var call, TimeSpan.FromSeconds(10)));
             Assert.Contains("\"Name\":\"CacheCleared\",\"Pattern\":\"prefix*\"", call);
         }

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Briretro.BLL.Managers;
+using Briretro.IL;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,7 +16,7 @@ namespace Tests
 {
     /// <summary>
     /// One set of app settings for the whole run (AzureCacheManager keeps them in statics), pointing at
-    /// the Redis that scripts/with-redis.sh starts and at a web hook listener on 127.0.0.1.
+    /// the Redis that scripts/with-redis.sh starts, the directory stand-in and a web hook listener, all on 127.0.0.1.
     /// </summary>
     public static class Services
     {
@@ -25,11 +27,17 @@ namespace Tests
             { "AzureCachePassword", Environment.GetEnvironmentVariable("REDIS_PASSWORD") },
             { "RedisCacheDatabaseId", "0" },
             { "RedisCacheValidateDatabaseIdVSAppUrl", "true" },
-            { "AppUrl", "http://127.0.0.1/app" },
+            { "AzureTenantname", "tenant.test" },
+            { "AzureADClientID", "client" },
+            { "AzureADKey", "secret" },
         };
 
         static Services()
         {
+            var directory = DirectoryStandIn.Start("http://127.0.0.1:0", "directory.json").Urls.First() + "/";
+            AzureAD.GraphUrl = directory;
+            AzureAD.LoginUrl = directory;
+            Values["AppUrl"] = directory;
             var listener = new HttpListener();
             var url = $"http://127.0.0.1:{FreePort()}/hooks/";
             listener.Prefixes.Add(url);
@@ -49,6 +57,11 @@ namespace Tests
         public static AppSettingsManager Settings
         {
             get { return new AppSettingsManager(Values); }
+        }
+
+        public static FeatureToggleManager Toggles
+        {
+            get { return new FeatureToggleManager(Settings); }
         }
 
         public static AzureCacheManager Cache()
