@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Briretro.BLL.Managers;
+using Briretro.DAL.EF.DAL;
 using Briretro.IL;
 using Xunit;
 
@@ -30,6 +31,10 @@ namespace Tests
             { "AzureTenantname", "tenant.test" },
             { "AzureADClientID", "client" },
             { "AzureADKey", "secret" },
+            { "MeldeviaRole:NoticeboardAdmins", "00000000-0000-0000-0000-000000000010" },
+            { "DefaultPrincipalId", "1" },
+            { "NotificationEnabled", "true" },
+            { "NotificationViewId", "00000000-0000-0000-0000-0000000000ff" },
         };
 
         static Services()
@@ -67,6 +72,15 @@ namespace Tests
         public static AzureCacheManager Cache()
         {
             return new AzureCacheManager(null, Settings, new Logger());
+        }
+
+        public static void NewDatabase()
+        {
+            MeldeviaContainer.ConnectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            using (var db = new MeldeviaContainer())
+            {
+                db.Database.EnsureCreated();
+            }
         }
 
         public static int FreePort()

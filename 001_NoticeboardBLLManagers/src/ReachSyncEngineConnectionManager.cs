@@ -1,13 +1,10 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Noticeboard.IL.Objects;
-using Noticeboard.IL.Types;
 
 using AutoMapper;
 using Newtonsoft.Json.Linq;
 using Noticeboard.IL;
-using Noticeboard.IL.ExpressionBuilders;
 using Noticeboard.IL.Managers;
 using NoticeboardReachSyncEngine.Managers;
 using NoticeboardReachSyncEngine.Model;

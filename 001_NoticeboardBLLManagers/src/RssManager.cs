@@ -171,14 +171,13 @@ namespace Noticeboard.BLL.Managers
                 };
 
                 // The item's Id is the guid from the first pass, which is how its picture is
-                // joined. Links[0] requires at least one link, or ArgumentOutOfRangeException is
-                // thrown.
+                // joined.
                 var itemMetadata = new Dictionary<string, dynamic>
                 {
                     {"ImageUrl",feed.ImageUrl !=null? feed.ImageUrl.AbsoluteUri:null},
                     {"AuthorEmail", i.Authors.Count > 0 ? i.Authors[0].Email : null},
                     {"AuthorName",i.Authors.Count > 0 ? i.Authors[0].Name ?? feed.Title.Text:feed.Title.Text},
-                    {"ItemUrl", i.Links[0].Uri.AbsoluteUri != null ? i.Links[0].Uri.AbsoluteUri:null},
+                    {"ItemUrl", i.Links.Count > 0 ? i.Links[0].Uri.AbsoluteUri : null},
                     {"picture", i.Id != null && rssFeedPictures.ContainsKey(i.Id) ? rssFeedPictures[i.Id]:null}
                 };
 

@@ -1,0 +1,8 @@
+namespace Noticeboard.BLL.Managers
+{
+    public interface IRightsManager
+    {
+        bool IsCurrentUserNoticeboardAdmin();
+        bool IsCurrentUserNoticeboardInsightsAdmin();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Noticeboard.BLL.Objects
+{
+    public class ExternalChannelDto : ChannelDto
+    {
+        public string Source { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Briretro.BLL.Objects
+{
+    public enum MeldeviaRole
+    {
+        SystemAdministrators,
+        ContributeAccess,
+        NoticeboardAdmins,
+        NoticeboardInsights
+    }
+}
