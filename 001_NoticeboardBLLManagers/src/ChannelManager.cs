@@ -18,7 +18,11 @@ namespace Noticeboard.BLL.Managers
 
         public List<ChannelDto> GetChannels(MeldeviaContainer db, Guid viewId, int? parentId, bool includeChilds, bool loadItems, bool loadItemCount, bool loadFollowerCount, bool loadMandatory, bool loadSuggested, bool loadUnreadCount, bool loadPersonalSelected)
         {
-            var principalId = _principalManager.GetCurrentPrincipal().PrincipalID;
+            return GetChannels(db, viewId, parentId, includeChilds, loadMandatory, loadSuggested, loadPersonalSelected, _principalManager.GetCurrentPrincipal().PrincipalID);
+        }
+
+        private List<ChannelDto> GetChannels(MeldeviaContainer db, Guid viewId, int? parentId, bool includeChilds, bool loadMandatory, bool loadSuggested, bool loadPersonalSelected, int principalId)
+        {
             return db.Channels.Where(c => c.ViewId == viewId && c.ParentId == parentId)
                 .Select(c => new
                 {
@@ -34,7 +38,7 @@ namespace Noticeboard.BLL.Managers
                     IsMandatoryForCurrentUser = loadMandatory ? c.IsMandatory : (bool?)null,
                     IsSuggestedForCurrentUser = loadSuggested ? c.IsSuggested : (bool?)null,
                     IsPersonalSelectedForCurrentUser = loadPersonalSelected ? c.IsFollower : (bool?)null,
-                    Childs = includeChilds ? GetChannels(db, viewId, c.Id, true, loadItems, loadItemCount, loadFollowerCount, loadMandatory, loadSuggested, loadUnreadCount, loadPersonalSelected) : new List<ChannelDto>()
+                    Childs = includeChilds ? GetChannels(db, viewId, c.Id, true, loadMandatory, loadSuggested, loadPersonalSelected, principalId) : new List<ChannelDto>()
                 }).ToList();
         }
     }
