@@ -36,7 +36,7 @@ public static class DirectoryStandIn
         var app = builder.Build();
 
         JToken Find(JArray items, string id) => items.FirstOrDefault(i => Same(i["objectId"], id) || Same(i["userPrincipalName"], id));
-        bool Contains(JToken group, string id) => group["members"].Any(m => (string)m == id || Contains(Find(groups, (string)m) ?? new JObject { ["members"] = new JArray() }, id));
+        bool Contains(JToken group, string id) => group["members"].Any(m => (string)m == id || Find(groups, (string)m) is JToken subGroup && Contains(subGroup, id));
         IResult Found(JToken item, Func<JToken, object> answer)
         {
             var result = item == null ? Results.NotFound() : answer(item);
