@@ -124,6 +124,7 @@ namespace Tests
                 new[] { "Thumbnail", "Enclosure", "Encoded", "Description img", "Future bare URL", "No guid, no link" }.Select(h => metadata(h, "picture")));
             Assert.Equal("http://127.0.0.1/a", metadata("Thumbnail", "ItemUrl"));
             Assert.Null(metadata("No guid, no link", "ItemUrl"));
+            Assert.Equal("Only a description", items[""].Content);
             Assert.InRange(items["Future bare URL"].StartDate, DateTime.Now.AddMinutes(-1), DateTime.Now);
             Assert.Equal(("Feed robot", "RSS", 7), (items["Thumbnail"].Author.DisplayName, items["Thumbnail"].ContentType.Name, items["Thumbnail"].Channels.Single().Id));
         }

@@ -163,7 +163,7 @@ namespace Noticeboard.BLL.Managers
                         new ChannelDto{ Id = rssChannel.Id}
                     },
                     ContentType = rssContentType,
-                    Heading = i.Title.Text,
+                    Heading = i.Title != null ? i.Title.Text : "",
                     Content = i.Summary != null ? i.Summary.Text : "",
                     StartDate = i.PublishDate.DateTime > now ? now : i.PublishDate.DateTime,
                     Author = _principalManager.GetPrincipalById(_principalManager.DefaultPrincipalId),
