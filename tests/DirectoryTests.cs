@@ -12,6 +12,7 @@ namespace Tests
     public class AzureADManagerTests
     {
         public static readonly Guid Admins = Guid.Parse("00000000-0000-0000-0000-000000000010");
+        public static readonly Guid Editors = Guid.Parse("00000000-0000-0000-0000-000000000011");
         private readonly AzureADManager _manager = new AzureADManager(Services.Settings, Services.Cache(), new Logger(), Services.Toggles);
 
         [Fact]
@@ -44,6 +45,7 @@ namespace Tests
             Assert.Contains("ben@tenant.test", _manager.GetGroupUsers(new[] { Admins }).Single().Users.Select(u => u.PrincipalName));
             Assert.True(_manager.IsUserInNested(new[] { Admins }, "ben@tenant.test"));
             Assert.False(_manager.IsUserInNested(new[] { Admins }, "carl@tenant.test"));
+            Assert.True(_manager.IsUserInNested(new[] { Editors, Admins }, "anna@tenant.test"));
         }
 
         [Fact]
@@ -90,6 +92,7 @@ namespace Tests
             Assert.Equal(Guid.Parse("00000000-0000-0000-0000-000000000011"), _manager.SearchGroups("Edit").Single().Id);
             Assert.Equal(2, _manager.GetGroups().Count());
             Assert.True(_manager.UserIsInRole("ben@tenant.test", AzureADManagerTests.Admins));
+            Assert.True(_manager.IsUserInNested(new[] { AzureADManagerTests.Editors, AzureADManagerTests.Admins }, "anna@tenant.test"));
         }
 
         [Fact]

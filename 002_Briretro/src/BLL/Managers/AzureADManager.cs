@@ -168,7 +168,7 @@ namespace Briretro.BLL.Managers
         {
             try
             {
-                return GetGroupUsers(groupIds).FirstOrDefault()?.Users.Exists(u => u.PrincipalName == loginName) ?? false;
+                return GetGroupUsers(groupIds).Any(g => g.Users.Exists(u => u.PrincipalName == loginName));
             }
             catch (Exception error)
             {

@@ -212,12 +212,9 @@ namespace Briretro.BLL.Managers
         {
             try
             {
-                // Only the first group returned is checked; the others in groupIds are not
-                // examined.
-                var group = GetGroupUsers(groupIds).FirstOrDefault();
-                // Matching is exact and case-sensitive on PrincipalName; a missing group gives
-                // false.
-                return group?.Users.Exists(u => u.PrincipalName == loginName) ?? false;
+                var groups = GetGroupUsers(groupIds);
+                // Matching is exact and case-sensitive on PrincipalName; no group gives false.
+                return groups.Any(g => g.Users.Exists(u => u.PrincipalName == loginName));
             }
             catch (Exception e)
             {
