@@ -83,6 +83,7 @@ namespace Tests
                 (ben.Id, ben.Email, ben.PrincipalName, ben.Department, ben.DisplayName));
             Assert.Equal("anna@example.test", _manager.GetUser("anna@example.test").Email);
             Assert.Null(_manager.GetUser("nobody@example.test"));
+            Assert.Null(_manager.GetUser("anna@example"));
             Assert.Equal(new[] { "anna@tenant.test" }, _manager.GetUsers(new[] { "anna@tenant.test", "nobody@tenant.test" }).Select(u => u.userPrincipalName));
         }
 

@@ -99,7 +99,8 @@ namespace Briretro.BLL.Managers
 
         public AzureUser GetUser(string email)
         {
-            var users = SearchSharepointEntities(email, PrincipalType.User).Select(u => Mapper.Map<AzureUser>(u)).ToList();
+            var users = SearchSharepointEntities(email, PrincipalType.User).Select(u => Mapper.Map<AzureUser>(u))
+                .Where(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase) || string.Equals(u.PrincipalName, email, StringComparison.OrdinalIgnoreCase)).ToList();
             if (users.Count > 0)
             {
                 return users[0];
