@@ -49,28 +49,28 @@ namespace Briretro.BLL.Managers
 
         private static readonly Lazy<ConnectionMultiplexer> LazyConnection = new Lazy<ConnectionMultiplexer>(() =>
         {
-            var connectionString = new ConfigurationOptions()
+            var options = new ConfigurationOptions()
             {
                 Ssl = true,
                 Password = _password,
                 AllowAdmin = true
             };
-            connectionString.SslProtocols = SslProtocols.Tls12;
+            options.SslProtocols = SslProtocols.Tls12;
             if (_azureCacheTlsProtocol != null)
             {
                 if (_azureCacheTlsProtocol == "1.1")
                 {
-                    connectionString.SslProtocols = SslProtocols.Tls11;
+                    options.SslProtocols = SslProtocols.Tls11;
                 }
                 else if (_azureCacheTlsProtocol == "1.0")
                 {
-                    connectionString.SslProtocols = SslProtocols.Tls;
+                    options.SslProtocols = SslProtocols.Tls;
                 }
             }
-            connectionString.EndPoints.Add(_endpointUrl);
+            options.EndPoints.Add(_endpointUrl);
 
 
-            var connection = ConnectionMultiplexer.Connect(connectionString);
+            var connection = ConnectionMultiplexer.Connect(options);
             if (_validateDatabaseOwnerAppUrl)
             {
                 //Validate if this appUrl correspondes to the DatabaseId
