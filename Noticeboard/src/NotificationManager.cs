@@ -99,10 +99,9 @@ namespace Noticeboard.BLL.Managers
             // Keeps readable channels, including nested children, that are mandatory, suggested or
             // personally selected. The flags are read with .Value, so a null flag throws
             // InvalidOperationException.
-            List<int> originChannels = channels.FilterChannelsByReadRights().Traverse(c => c.Childs)
+            return channels.FilterChannelsByReadRights().Traverse(c => c.Childs)
                 .Where(c => c.IsMandatoryForCurrentUser.Value || c.IsSuggestedForCurrentUser.Value || c.IsPersonalSelectedForCurrentUser.Value)
                 .Select(c => c.Id).ToList();
-            return originChannels;
         }
     }
 }

@@ -153,7 +153,7 @@ namespace Noticeboard.BLL.Managers
 
             // A default fromDate imports every item. Otherwise only items published strictly after
             // it are imported, compared on the offset's clock time.
-            List<ItemDto> items = feed.Items.Where(i => fromDate == default(DateTime) || i.PublishDate.DateTime > fromDate).Select(i =>
+            return feed.Items.Where(i => fromDate == default(DateTime) || i.PublishDate.DateTime > fromDate).Select(i =>
             {
 
                 ItemDto item = new ItemDto
@@ -186,8 +186,6 @@ namespace Noticeboard.BLL.Managers
 
                 return item;
             }).ToList();
-
-            return items;
         }
     }
 }

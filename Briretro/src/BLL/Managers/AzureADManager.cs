@@ -101,12 +101,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<AzureUser> SearchUsers(string searchTerm)
         {
-            var result = azureAD.SearchForUsers(searchTerm).Select(u =>
-            {
-                var user = Mapper.Map<AzureUser>(u);
-                return user;
-            }).ToList();
-            return result;
+            return azureAD.SearchForUsers(searchTerm).Select(u => Mapper.Map<AzureUser>(u)).ToList();
         }
 
         public IEnumerable<AzureGroup> GetGroups()
@@ -121,12 +116,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<AzureGroup> SearchGroups(string searchTerm)
         {
-            var result = azureAD.SearchForGroups(searchTerm).Select(u =>
-            {
-                var group = Mapper.Map<AzureGroup>(u);
-                return group;
-            }).ToList();
-            return result;
+            return azureAD.SearchForGroups(searchTerm).Select(g => Mapper.Map<AzureGroup>(g)).ToList();
         }
 
 
@@ -146,12 +136,11 @@ namespace Briretro.BLL.Managers
         public IEnumerable<Guid> UserRoles(string userEmail)
         {
             Func<IEnumerable<Guid>> userGroupsFunc = () => azureAD.GetUsersGroupIDs(userEmail);
-            var userGroupIds = _cacheManager.ExecuteCached(userGroupsFunc, CacheDuration.Long, CacheDuration.Medium, "UserGroupIDs", userEmail);
-            return userGroupIds;
+            return _cacheManager.ExecuteCached(userGroupsFunc, CacheDuration.Long, CacheDuration.Medium, "UserGroupIDs", userEmail);
         }
         public IEnumerable<string> GetUsersGroupDisplayName(string userEmail)
         {
-            return azureAD.GetUsersGroupDisplayName(userEmail); ;
+            return azureAD.GetUsersGroupDisplayName(userEmail);
         }
 
         public AzureGroup CreateGroup(string groupName, string displayName)

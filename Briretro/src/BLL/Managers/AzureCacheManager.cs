@@ -247,16 +247,12 @@ namespace Briretro.BLL.Managers
             {
                 return key;
             }
-            key = key + _keySuffix;
-            return key;
+            return key + _keySuffix;
         }
 
         public override int GetCacheCount()
         {
-            string pattern = "*";
-            var keys = Connection.GetServer(Connection.GetEndPoints().First()).Keys(DatabaseId, pattern, 10);
-            var count = keys.Count();
-            return count;
+            return Connection.GetServer(Connection.GetEndPoints().First()).Keys(DatabaseId, "*", 10).Count();
         }
     }
 }

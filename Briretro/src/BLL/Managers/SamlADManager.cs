@@ -92,9 +92,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<AzureUser> SearchUsers(string searchTerm)
         {
-            var users = SearchSharepointEntities(searchTerm, PrincipalType.User).Select(u => Mapper.Map<AzureUser>(u)).ToList();
-
-            return users.ToList();
+            return SearchSharepointEntities(searchTerm, PrincipalType.User).Select(u => Mapper.Map<AzureUser>(u)).ToList();
         }
 
         public AzureUser GetUser(string email)
@@ -172,8 +170,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<AzureGroup> SearchGroups(string searchTerm)
         {
-            var groups = SearchSharepointEntities(searchTerm, PrincipalType.SecurityGroup).Select(u => Mapper.Map<AzureGroup>(u)).ToList();
-            return groups;
+            return SearchSharepointEntities(searchTerm, PrincipalType.SecurityGroup).Select(g => Mapper.Map<AzureGroup>(g)).ToList();
         }
 
         public bool UserIsInRole(string userEmail, IEnumerable<Guid> groupIds)
@@ -205,8 +202,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<AzureGroup> GetGroupUsers(IEnumerable<Guid> groupIds)
         {
-            var azureGroup = azureAD.GetGroupUsers(groupIds, true);
-            return azureGroup.Select(Mapper.Map<AzureGroup>);
+            return azureAD.GetGroupUsers(groupIds, true).Select(Mapper.Map<AzureGroup>);
         }
 
         public bool IsUserInNested(IEnumerable<Guid> groupIds, string loginName)
@@ -235,7 +231,7 @@ namespace Briretro.BLL.Managers
                 AzureUser user = GetUser(loginName);
                 if (user != null)
                 {
-                    users.Add(Mapper.Map<UserDetails>(Mapper.Map<AzureUser>(user)));
+                    users.Add(Mapper.Map<UserDetails>(user));
                 }
             }
 
