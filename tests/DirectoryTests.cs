@@ -90,7 +90,7 @@ namespace Tests
         [Fact]
         public void GroupsComeFromPickerAndDirectory()
         {
-            Assert.Equal(Guid.Parse("00000000-0000-0000-0000-000000000011"), _manager.SearchGroups("Edit").Single().Id);
+            Assert.Equal(AzureADManagerTests.Editors, _manager.SearchGroups("Edit").Single().Id);
             Assert.Equal(2, _manager.GetGroups().Count());
             Assert.True(_manager.UserIsInRole("ben@tenant.test", AzureADManagerTests.Admins));
             Assert.True(_manager.IsUserInNested(new[] { AzureADManagerTests.Editors, AzureADManagerTests.Admins }, "anna@tenant.test"));
